@@ -5,8 +5,8 @@ namespace GaldeTor.TerrainWorker;
 internal sealed record CrsDecision(
     bool UsesDrawingCrs,
     string OutputWkt,
-    string? Warning,
-    double? MaxDiscrepancyMetres);
+    string? Warning = null,
+    double? MaxDiscrepancyMetres = null);
 
 /// <summary>
 /// Decides whether the drawing's own CRS can be emitted as the raster CRS. The candidate must be a

@@ -17,7 +17,7 @@ internal static class Program
                     throw new WorkerException(2, "Empty drawing CRS request.");
                 if (args[0] == "--validate-export")
                 {
-                    portable.Validate(allowChildDirect: false);
+                    portable.Validate(requireSources: false);
                     var decisionOnly = AssignedCrsRaster.Validate(portable, GeolocationScan.Scan(portable));
                     Console.Out.WriteLine(JsonSerializer.Serialize(decisionOnly, WorkerJson.ResultOptions));
                 }

@@ -294,7 +294,7 @@ internal static class TerrainWarper
         }
         if (validMask == 0)
         {
-            throw new WorkerException(WorkerExitCodes.NoCoverage,
+            throw new WorkerException(WorkerExitCodes.NoValidCoverage,
                 "No valid coverage: the mask contains no inside pixels.");
         }
 
@@ -319,19 +319,19 @@ internal static class TerrainWarper
                 }
                 catch (Exception ex)
                 {
-                    throw new WorkerException(WorkerExitCodes.UnsuitableCrs,
+                    throw new WorkerException(WorkerExitCodes.UnsupportedSource,
                         $"Cannot open source raster '{path}': {ex.Message}");
                 }
                 if (raster == null)
                 {
-                    throw new WorkerException(WorkerExitCodes.UnsuitableCrs,
+                    throw new WorkerException(WorkerExitCodes.UnsupportedSource,
                         $"Cannot open source raster '{path}'.");
                 }
 
                 if (raster.RasterCount < 1)
                 {
                     raster.Dispose();
-                    throw new WorkerException(WorkerExitCodes.UnsuitableCrs,
+                    throw new WorkerException(WorkerExitCodes.UnsupportedSource,
                         "Source raster has no bands: " + path);
                 }
 
@@ -353,7 +353,7 @@ internal static class TerrainWarper
                     else
                     {
                         raster.Dispose();
-                        throw new WorkerException(WorkerExitCodes.UnsuitableCrs,
+                        throw new WorkerException(WorkerExitCodes.UnsupportedSource,
                             "The source raster elevation unit is missing or unsupported. Declare its correct band unit before evaluation, or explicitly accept metres for an undeclared unit.");
                     }
                 }
@@ -363,19 +363,19 @@ internal static class TerrainWarper
                     if (sourceRef == null)
                     {
                         raster.Dispose();
-                        throw new WorkerException(WorkerExitCodes.UnsuitableCrs,
+                        throw new WorkerException(WorkerExitCodes.UnsupportedSource,
                             "Source raster has no CRS: " + path);
                     }
                     if (request.PrepareDrawingGrid && sourceRef.IsLocal() == 1)
                     {
                         raster.Dispose();
-                        throw new WorkerException(WorkerExitCodes.UnsuitableCrs,
+                        throw new WorkerException(WorkerExitCodes.UnsupportedSource,
                             "A local-coordinate raster cannot be reprojected without its original geographic mapping.");
                     }
                     if (!request.PrepareDrawingGrid && !CrsUtil.IsWgs84Geographic(sourceRef, out string geogWhy))
                     {
                         raster.Dispose();
-                        throw new WorkerException(WorkerExitCodes.UnsuitableCrs,
+                        throw new WorkerException(WorkerExitCodes.UnsupportedSource,
                             $"Source raster CRS is not WGS 84 geographic ({geogWhy}): " + path);
                     }
                 }
@@ -385,7 +385,7 @@ internal static class TerrainWarper
                 if (!request.PrepareDrawingGrid && (geo[1] <= 0 || geo[5] >= 0 || geo[2] != 0 || geo[4] != 0))
                 {
                     raster.Dispose();
-                    throw new WorkerException(WorkerExitCodes.UnsuitableCrs,
+                    throw new WorkerException(WorkerExitCodes.UnsupportedSource,
                         "Source raster must be a north-up geographic grid: " + path);
                 }
 
@@ -413,7 +413,7 @@ internal static class TerrainWarper
 
             if (openedSources.Count == 0)
             {
-                throw new WorkerException(WorkerExitCodes.NoCoverage,
+                throw new WorkerException(WorkerExitCodes.NoValidCoverage,
                     "No valid coverage: no source raster overlaps the target geolocation extent.");
             }
 
@@ -446,7 +446,7 @@ internal static class TerrainWarper
                 }
                 if (userVrt == null)
                 {
-                    throw new WorkerException(WorkerExitCodes.WarpFailed,
+                    throw new WorkerException(WorkerExitCodes.Failure,
                         "GDAL could not build the Copernicus tile mosaic.");
                 }
                 warpSources = new[] { userVrt };
@@ -501,12 +501,12 @@ internal static class TerrainWarper
             }
             catch (Exception ex)
             {
-                throw new WorkerException(WorkerExitCodes.WarpFailed,
+                throw new WorkerException(WorkerExitCodes.Failure,
                     "GDAL Warp (DST_METHOD=GEOLOC_ARRAY) failed: " + ex.Message);
             }
             if (warped == 0)
             {
-                throw new WorkerException(WorkerExitCodes.WarpFailed,
+                throw new WorkerException(WorkerExitCodes.Failure,
                     "GDAL Warp (DST_METHOD=GEOLOC_ARRAY) failed: " + Gdal.GetLastErrorMsg());
             }
 
@@ -629,7 +629,7 @@ internal static class TerrainWarper
 
         if (valid == 0)
         {
-            throw new WorkerException(WorkerExitCodes.NoCoverage,
+            throw new WorkerException(WorkerExitCodes.NoValidCoverage,
                 $"No valid coverage: no source elevation was warped inside the mask ({noCoverage} inside pixels without coverage).");
         }
 
@@ -650,7 +650,7 @@ internal static class TerrainWarper
                     Console.Error.WriteLine("Reopened GeoTIFF CRS: " + outputWkt);
                     throw new WorkerException(
                         request.ExportAssignedCrs
-                            ? WorkerExitCodes.UnsuitableCrs : WorkerExitCodes.WarpFailed,
+                            ? WorkerExitCodes.UnsupportedSource : WorkerExitCodes.Failure,
                         "GeoTIFF did not preserve the requested CRS. Existing terrain was not replaced.");
                 }
                 actual.SetAxisMappingStrategy(AxisMappingStrategy.OAMS_TRADITIONAL_GIS_ORDER);
@@ -662,7 +662,7 @@ internal static class TerrainWarper
             string[]? geolocationAfter = verify.GetMetadata("GEOLOCATION");
             if (geolocationAfter != null && geolocationAfter.Length > 0)
             {
-                throw new WorkerException(WorkerExitCodes.WarpFailed,
+                throw new WorkerException(WorkerExitCodes.Failure,
                     "Output TIFF unexpectedly retained GEOLOCATION metadata.");
             }
             var verifyGeo = new double[6];
@@ -671,7 +671,7 @@ internal static class TerrainWarper
                 || verifyGeo[1] != request.CellSizeX || verifyGeo[5] != -request.CellSizeY
                 || verifyGeo[2] != 0 || verifyGeo[4] != 0)
             {
-                throw new WorkerException(WorkerExitCodes.WarpFailed,
+                throw new WorkerException(WorkerExitCodes.Failure,
                     "Output TIFF geotransform does not match the requested CAD grid.");
             }
         }

@@ -304,8 +304,8 @@ internal static class SelfTest
         req["HorizontalUnitsScale"] = 0.3048;
         req["ExportAssignedCrs"] = true;
         var (code, stdout, stderr) = RunWorker(gisGrid, req);
-        Check(code == ExitCodes.Success, $"GIS export succeeds ({code}: {stderr})");
-        if (code != ExitCodes.Success) return;
+        Check(code == WorkerExitCodes.Success, $"GIS export succeeds ({code}: {stderr})");
+        if (code != WorkerExitCodes.Success) return;
         var result = ParseResult(stdout);
         Check(result.GetProperty("UsesDrawingCrs").GetBoolean(),
             "GIS output uses the assigned CRS despite local drawing offsets");
@@ -339,9 +339,9 @@ internal static class SelfTest
         prepareReq["PrepareDrawingGrid"] = true;
         prepareReq["HorizontalUnitsScale"] = 0.3048;
         var prepared = RunWorker(preparationGrid, prepareReq);
-        Check(prepared.Code == ExitCodes.Success,
+        Check(prepared.Code == WorkerExitCodes.Success,
             $"GDAL prepares a projected source for shifted rotated feet drawing ({prepared.Code}: {prepared.Stderr})");
-        if (prepared.Code == ExitCodes.Success)
+        if (prepared.Code == WorkerExitCodes.Success)
         {
             result = ParseResult(prepared.Stdout);
             Check(!result.GetProperty("UsesDrawingCrs").GetBoolean(),
@@ -384,9 +384,9 @@ internal static class SelfTest
         }
         prepareReq["SourcePaths"] = new[] { rotatedTif };
         var zstd = RunWorker(preparationGrid, prepareReq);
-        Check(zstd.Code == ExitCodes.Success,
+        Check(zstd.Code == WorkerExitCodes.Success,
             $"GDAL accepts compressed tiled rotated projected source ({zstd.Code}: {zstd.Stderr})");
-        if (zstd.Code == ExitCodes.Success)
+        if (zstd.Code == WorkerExitCodes.Success)
             VerifyPreparedElevations(preparationGrid, (string)prepareReq["OutputPath"]!,
                 0.3048, 0.04);
 
@@ -395,7 +395,7 @@ internal static class SelfTest
             5, "elevation unit");
         prepareReq["AcceptUnspecifiedElevationUnits"] = true;
         var accepted = RunWorker(preparationGrid, prepareReq);
-        Check(accepted.Code == ExitCodes.Success && accepted.Stderr.Contains("explicitly accepted",
+        Check(accepted.Code == WorkerExitCodes.Success && accepted.Stderr.Contains("explicitly accepted",
             StringComparison.Ordinal), "Missing source units require explicit acceptance and are logged");
 
         byte[] beforeFailure = File.ReadAllBytes(outTif);
@@ -411,7 +411,7 @@ internal static class SelfTest
         req["DrawingWkt"] = "EPSG:32632";
         req["NativeCrsSamples"] = null;
         ExpectFailure("missing native export verification", gisGrid, req,
-            ExitCodes.Usage, "independent native");
+            WorkerExitCodes.InvalidRequest, "independent native");
         var forged = ValidationSamples(gisGrid);
         forged[4][2]++; // WGS84 stays internally consistent, but not what the assigned CRS says.
         req["NativeCrsSamples"] = forged;
@@ -479,9 +479,9 @@ internal static class SelfTest
             request["ExportWgs84"] = true;
             byte[] original = File.ReadAllBytes(tiles.West);
             var result = RunWorker(grid, request);
-            Check(result.Code == ExitCodes.Success,
+            Check(result.Code == WorkerExitCodes.Success,
                 $"WGS84 export does not require portable drawing CRS ({drawingWkt}; {result.Code}: {result.Stderr})");
-            if (result.Code != ExitCodes.Success)
+            if (result.Code != WorkerExitCodes.Success)
                 continue;
             string exported = (string)request["OutputPath"]!;
             var response = JsonSerializer.Deserialize<TerrainWarpResult>(result.Stdout);
@@ -522,16 +522,16 @@ internal static class SelfTest
             var prepared = RequestFor(localGrid, [exported], 0.3048, drawingWkt, null);
             prepared["PrepareDrawingGrid"] = true;
             var sampled = RunWorker(localGrid, prepared);
-            Check(sampled.Code == ExitCodes.Success,
+            Check(sampled.Code == WorkerExitCodes.Success,
                 $"WGS84 fallback remains usable by shifted/rotated feet drawing sampling ({sampled.Code}: {sampled.Stderr})");
-            if (sampled.Code == ExitCodes.Success)
+            if (sampled.Code == WorkerExitCodes.Success)
                 VerifyPreparedElevations(localGrid, (string)prepared["OutputPath"]!, 0.3048, 0.02);
         }
 
         var mandatory = RequestFor(grid, [tiles.West], 1.0, null, null);
         mandatory["ExportWgs84"] = true;
         mandatory["OriginX"] = 1000.0;
-        Check(RunWorker(grid, mandatory).Code == ExitCodes.Usage,
+        Check(RunWorker(grid, mandatory).Code == WorkerExitCodes.InvalidRequest,
             "WGS84 export rejects relabeled drawing X/Y");
     }
 
@@ -586,9 +586,9 @@ internal static class SelfTest
                 "unsupported CRS from any Autodesk catalog", null);
             request["ExportWgs84"] = true;
             var result = RunWorker(grid, request);
-            Check(result.Code == ExitCodes.Success,
+            Check(result.Code == WorkerExitCodes.Success,
                 region.Name + ": WGS84 export succeeds without drawing projection support (" + result.Stderr + ")");
-            if (result.Code != ExitCodes.Success)
+            if (result.Code != WorkerExitCodes.Success)
                 continue;
             string exportPath = (string)request["OutputPath"]!;
             using (var reader = new GeoTiffElevationReader(exportPath))
@@ -780,8 +780,8 @@ internal static class SelfTest
         var req = RequestFor(g, [tiles.West, tiles.EastEsriName], 1.0, drawingWkt,
             "<CoordinateSystem><Name>UTM84-32N</Name></CoordinateSystem>");
         var (code, stdout, stderr) = RunWorker(g, req);
-        Check(code == ExitCodes.Success, $"A exit code 0 (got {code}; stderr: {stderr.Trim()})");
-        if (code != ExitCodes.Success) return;
+        Check(code == WorkerExitCodes.Success, $"A exit code 0 (got {code}; stderr: {stderr.Trim()})");
+        if (code != WorkerExitCodes.Success) return;
         var result = ParseResult(stdout);
         Check(result.GetProperty("UsesDrawingCrs").GetBoolean(), "A UsesDrawingCrs == true");
         Check(result.GetProperty("Warning").ValueKind == JsonValueKind.Null, "A Warning is null");
@@ -818,8 +818,8 @@ internal static class SelfTest
         var req = RequestFor(g, [tiles.Compound], ft, "EPSG:32632", rawCs);
         req["HorizontalUnitsScale"] = ft;
         var (code, stdout, stderr) = RunWorker(g, req);
-        Check(code == ExitCodes.Success, $"B exit code 0 (got {code}; stderr: {stderr.Trim()})");
-        if (code != ExitCodes.Success) return;
+        Check(code == WorkerExitCodes.Success, $"B exit code 0 (got {code}; stderr: {stderr.Trim()})");
+        if (code != WorkerExitCodes.Success) return;
         var result = ParseResult(stdout);
         Check(!result.GetProperty("UsesDrawingCrs").GetBoolean(), "B UsesDrawingCrs == false");
         string warning = result.GetProperty("Warning").GetString() ?? "";
@@ -885,8 +885,8 @@ internal static class SelfTest
             (i, j) => Math.Pow((i - w / 2.0) / (w * 0.45), 2) + Math.Pow((j - h / 2.0) / (h * 0.45), 2) <= 1.0);
         var req = RequestFor(g, [tiles.West, tiles.CoarseEast], 1.0, null, null); // DrawingWkt absent
         var (code, stdout, stderr) = RunWorker(g, req);
-        Check(code == ExitCodes.Success, $"C exit code 0 (got {code}; stderr: {stderr.Trim()})");
-        if (code != ExitCodes.Success) return;
+        Check(code == WorkerExitCodes.Success, $"C exit code 0 (got {code}; stderr: {stderr.Trim()})");
+        if (code != WorkerExitCodes.Success) return;
         var result = ParseResult(stdout);
         long insideMaskCount = (long)g.Mask.LongCount(m => m == 1);
         long maskedCount = (long)g.Mask.Length - insideMaskCount;
@@ -932,43 +932,43 @@ internal static class SelfTest
 
         var badSize = RequestFor(g, [tiles.West], 1.0, null, null);
         badSize["Width"] = 41;
-        ExpectFailure("array size mismatch", g, badSize, ExitCodes.Usage, "expected");
+        ExpectFailure("array size mismatch", g, badSize, WorkerExitCodes.InvalidRequest, "expected");
 
         var overLimit = RequestFor(g, [tiles.West], 1.0, null, null);
         overLimit["Width"] = 6000; overLimit["Height"] = 6000; // 36 M pixels
-        ExpectFailure("pixel limit", g, overLimit, ExitCodes.Usage, "exceeds");
+        ExpectFailure("pixel limit", g, overLimit, WorkerExitCodes.InvalidRequest, "exceeds");
 
         var nonFinite = RequestFor(g, [tiles.West], 1.0, null, null);
         nonFinite["OriginX"] = 1.7e308; nonFinite["CellSizeX"] = 1e307; // extent overflows to infinity
-        ExpectFailure("non-finite bounds", g, nonFinite, ExitCodes.Usage, "finite");
+        ExpectFailure("non-finite bounds", g, nonFinite, WorkerExitCodes.InvalidRequest, "finite");
 
         var badCell = RequestFor(g, [tiles.West], 1.0, null, null);
         badCell["CellSizeY"] = -10.0;
-        ExpectFailure("negative cell size", g, badCell, ExitCodes.Usage, "positive");
+        ExpectFailure("negative cell size", g, badCell, WorkerExitCodes.InvalidRequest, "positive");
 
         var badScale = RequestFor(g, [tiles.West], 1.0, null, null);
         badScale["VerticalUnitsScale"] = 0.0;
-        ExpectFailure("zero vertical scale", g, badScale, ExitCodes.Usage, "VerticalUnitsScale");
+        ExpectFailure("zero vertical scale", g, badScale, WorkerExitCodes.InvalidRequest, "VerticalUnitsScale");
 
         var badHScale = RequestFor(g, [tiles.West], 1.0, null, null);
         badHScale["HorizontalUnitsScale"] = -1.0;
-        ExpectFailure("negative horizontal scale", g, badHScale, ExitCodes.Usage, "HorizontalUnitsScale");
+        ExpectFailure("negative horizontal scale", g, badHScale, WorkerExitCodes.InvalidRequest, "HorizontalUnitsScale");
 
         var extra = RequestFor(g, [tiles.West], 1.0, null, null);
         extra["Extra"] = 1;
-        ExpectFailure("unknown property", g, extra, ExitCodes.Usage, "Extra");
+        ExpectFailure("unknown property", g, extra, WorkerExitCodes.InvalidRequest, "Extra");
 
         var camel = RequestFor(g, [tiles.West], 1.0, null, null);
         camel.Remove("Width");
         camel["width"] = 40;
-        ExpectFailure("camelCase property rejected", g, camel, ExitCodes.Usage, "JSON");
+        ExpectFailure("camelCase property rejected", g, camel, WorkerExitCodes.InvalidRequest, "JSON");
 
         var missing = RequestFor(g, [tiles.West], 1.0, null, null);
         missing.Remove("MaskPath");
-        ExpectFailure("missing required property", g, missing, ExitCodes.Usage, "MaskPath");
+        ExpectFailure("missing required property", g, missing, WorkerExitCodes.InvalidRequest, "MaskPath");
 
         var relative = RequestFor(g, ["relative.tif"], 1.0, null, null);
-        ExpectFailure("relative path", g, relative, ExitCodes.Usage, "absolute");
+        ExpectFailure("relative path", g, relative, WorkerExitCodes.InvalidRequest, "absolute");
 
         // float64 NaN inside the longitude file.
         byte[] lonBytes = File.ReadAllBytes(g.LonPath);
@@ -977,7 +977,7 @@ internal static class SelfTest
         File.WriteAllBytes(lonBad, lonBytes);
         var nanR = RequestFor(g, [tiles.West], 1.0, null, null);
         nanR["LongitudePath"] = lonBad;
-        ExpectFailure("NaN geolocation", g, nanR, ExitCodes.Usage, "finite");
+        ExpectFailure("NaN geolocation", g, nanR, WorkerExitCodes.InvalidRequest, "finite");
 
         byte[] maskBytes = File.ReadAllBytes(g.MaskPath);
         maskBytes[5] = 7;
@@ -985,26 +985,26 @@ internal static class SelfTest
         File.WriteAllBytes(maskBad, maskBytes);
         var maskR = RequestFor(g, [tiles.West], 1.0, null, null);
         maskR["MaskPath"] = maskBad;
-        ExpectFailure("mask value not 0/1", g, maskR, ExitCodes.Usage, "MaskPath");
+        ExpectFailure("mask value not 0/1", g, maskR, WorkerExitCodes.InvalidRequest, "MaskPath");
 
         // Malformed JSON request file.
         string badJson = Path.Combine(g.Dir, "garbage.json");
         File.WriteAllText(badJson, "{ \"SourcePaths\": [ ");
         var (code, stdout, stderr) = RunProcess(badJson);
-        Check(code == ExitCodes.Usage && stdout.Trim().Length == 0 &&
+        Check(code == WorkerExitCodes.InvalidRequest && stdout.Trim().Length == 0 &&
               stderr.Contains("JSON", StringComparison.Ordinal), $"malformed JSON -> exit 2 (got {code})");
 
         // Missing request file.
         (code, stdout, stderr) = RunProcess(Path.Combine(g.Dir, "nope.json"));
-        Check(code != ExitCodes.Success && stderr.Length > 0 && stdout.Trim().Length == 0,
+        Check(code != WorkerExitCodes.Success && stderr.Length > 0 && stdout.Trim().Length == 0,
             $"missing request file -> nonzero (got {code})");
 
         // Unparsable DrawingWkt -> LOCAL_CS with a warning.
         var unparsable = RequestFor(g, [tiles.Compound], 1.0, "PROJCS[\"broken", "raw");
         var (code2, stdout2, stderr2) = RunWorker(g, unparsable);
-        Check(code2 == ExitCodes.Success,
+        Check(code2 == WorkerExitCodes.Success,
             $"unparsable DrawingWkt still succeeds as LOCAL_CS (got {code2}; {stderr2.Trim()})");
-        if (code2 == ExitCodes.Success)
+        if (code2 == WorkerExitCodes.Success)
         {
             var r = ParseResult(stdout2);
             Check(!r.GetProperty("UsesDrawingCrs").GetBoolean() &&

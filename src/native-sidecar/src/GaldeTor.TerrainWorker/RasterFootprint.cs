@@ -22,10 +22,10 @@ internal static class RasterFootprint
         GdalRuntime.Initialize(null);
         using var ds = Gdal.Open(path, Access.GA_ReadOnly);
         if (ds is null || ds.RasterXSize < 1 || ds.RasterYSize < 1 || ds.RasterCount < 1)
-            throw new WorkerException((int)WorkerExitCode.UnsupportedRaster,
+            throw new WorkerException(WorkerExitCodes.UnsupportedSource,
                 "The raster has no usable extent.");
         using var sourceCrs = ds.GetSpatialRef()
-            ?? throw new WorkerException((int)WorkerExitCode.UnsupportedRaster,
+            ?? throw new WorkerException(WorkerExitCodes.UnsupportedSource,
                 "The raster has no CRS. Assign its correct CRS before loading it.");
         // A compound source CRS is reduced to its horizontal part.
         // The target is horizontal geographic WGS84.
@@ -34,13 +34,13 @@ internal static class RasterFootprint
         sourceCrs.ExportToWkt(out string outputWkt, null);
         var isLocalCrs = sourceCrs.IsLocal() == 1;
         if (isLocalCrs && ds.GetMetadataItem("GALDETOR_GEOREFERENCING", "") is null)
-            throw new WorkerException((int)WorkerExitCode.UnsupportedRaster,
+            throw new WorkerException(WorkerExitCodes.UnsupportedSource,
                 "The raster uses an unidentified local CRS. Its extent cannot be positioned in the drawing without a geographic mapping.");
         var g = new double[6];
         ds.GetGeoTransform(g);
         if (g.Any(v => !double.IsFinite(v)) ||
             Math.Abs(g[1] * g[5] - g[2] * g[4]) < double.Epsilon)
-            throw new WorkerException((int)WorkerExitCode.UnsupportedRaster,
+            throw new WorkerException(WorkerExitCodes.UnsupportedSource,
                 "The raster has an invalid geotransform.");
         using var wgs84 = CrsUtil.CreateWgs84();
         using var transform = isLocalCrs ? null : CrsUtil.CreateStrictTransform(sourceCrs, wgs84);
@@ -61,7 +61,7 @@ internal static class RasterFootprint
                 transform?.TransformPoint(p);
                 if (!double.IsFinite(p[0]) || !double.IsFinite(p[1]) ||
                     (!isLocalCrs && (Math.Abs(p[0]) > 180 || Math.Abs(p[1]) >= 90)))
-                    throw new WorkerException((int)WorkerExitCode.UnsupportedRaster,
+                    throw new WorkerException(WorkerExitCodes.UnsupportedSource,
                         "The raster boundary could not be transformed to valid geographic coordinates.");
                 points[edge * SegmentsPerEdge + i] = [p[0], p[1]];
             }
@@ -77,7 +77,7 @@ internal static class RasterFootprint
             double[] site = [g[0] + col * g[1] + row * g[2], g[3] + col * g[4] + row * g[5], 0];
             transform?.TransformPoint(site);
             if (!double.IsFinite(site[0]) || !double.IsFinite(site[1]))
-                throw new WorkerException((int)WorkerExitCode.UnsupportedRaster,
+                throw new WorkerException(WorkerExitCodes.UnsupportedSource,
                     "The raster pixel resolution cannot be mapped geographically.");
             samples[sample] = [site[0], site[1]];
         }
