@@ -651,7 +651,7 @@ internal static class SelfTest
         if (File.Exists(tifPath + ".provenance.json") && expectedRawCs.Length > 0)
         {
             using var provenance = JsonDocument.Parse(File.ReadAllText(tifPath + ".provenance.json"));
-            Check(provenance.RootElement.GetProperty("DrawingCoordinateSystem").GetString() == expectedRawCs,
+            Check(provenance.RootElement.GetProperty("drawing_coordinate_system").GetString() == expectedRawCs,
                 label + " provenance keeps raw DrawingCoordinateSystem");
         }
 
