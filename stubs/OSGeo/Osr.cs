@@ -119,6 +119,8 @@ public sealed class CoordinateTransformationOptions : IDisposable
     [DllImport(Native.Lib)] private static extern void OCTDestroyCoordinateTransformationOptions(IntPtr options);
     [DllImport(Native.Lib)] private static extern int OCTCoordinateTransformationOptionsSetBallparkAllowed(IntPtr options, int allowed);
     private delegate int SetOnlyBestFunction(IntPtr options, int onlyBest);
+    private static readonly IntPtr SetOnlyBestExport = NativeLibrary.TryGetExport(NativeLibrary.Load(Native.Lib),
+        "OCTCoordinateTransformationOptionsSetOnlyBest", out IntPtr export) ? export : IntPtr.Zero;
 
     internal IntPtr Handle { get; private set; } = OCTNewCoordinateTransformationOptions();
 
@@ -128,9 +130,8 @@ public sealed class CoordinateTransformationOptions : IDisposable
     /// <summary>Forwards where the loaded GDAL exports the call (3.8+); false on GDAL 3.6.</summary>
     public bool SetOnlyBest(bool onlyBest)
     {
-        if (!NativeLibrary.TryGetExport(NativeLibrary.Load(Native.Lib), "OCTCoordinateTransformationOptionsSetOnlyBest", out IntPtr export))
-            return false;
-        var setOnlyBest = Marshal.GetDelegateForFunctionPointer<SetOnlyBestFunction>(export);
+        if (SetOnlyBestExport == IntPtr.Zero) return false;
+        var setOnlyBest = Marshal.GetDelegateForFunctionPointer<SetOnlyBestFunction>(SetOnlyBestExport);
         return Native.Call(Osr.Exceptions, () => setOnlyBest(Handle, onlyBest ? 1 : 0)) != 0;
     }
 
