@@ -45,7 +45,7 @@ internal sealed class GeolocationScan
                 if (!double.IsFinite(lon) || !double.IsFinite(lat) || lon < -180 || lon > 180 ||
                     lat < -90 || lat > 90)
                 {
-                    throw new WorkerException(2,
+                    throw new WorkerException(WorkerExitCodes.InvalidRequest,
                         $"Invalid request: geolocation at pixel (col {pixel % width}, row {pixel / width}) is not a finite WGS84 lon/lat ({lon}, {lat}).");
                 }
                 scan.MinLon = Math.Min(scan.MinLon, lon);
@@ -68,7 +68,7 @@ internal sealed class GeolocationScan
         // A field crossing the antimeridian cannot be reduced to a projected footprint.
         if (scan.MaxLon - scan.MinLon > 180)
         {
-            throw new WorkerException(2,
+            throw new WorkerException(WorkerExitCodes.InvalidRequest,
                 "Invalid request: geolocation arrays cross the antimeridian, which is not supported.");
         }
         return scan;

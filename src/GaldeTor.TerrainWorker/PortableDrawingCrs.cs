@@ -33,9 +33,9 @@ internal static class PortableDrawingCrs
             samples.Any(p => p is null || p.Length != 4 || p.Any(v => !double.IsFinite(v)) ||
                 Math.Abs(p[0]) > 180 || Math.Abs(p[1]) >= 90) ||
             samples.Select(p => (p[0], p[1])).Distinct().Count() < 9)
-            throw new WorkerException(2, "Assigned CRS export requires independent native CRS samples across the project.");
+            throw new WorkerException(WorkerExitCodes.InvalidRequest, "Assigned CRS export requires independent native CRS samples across the project.");
         if (samples.Max(p => p[0]) == samples.Min(p => p[0]) || samples.Max(p => p[1]) == samples.Min(p => p[1]))
-            throw new WorkerException(2, "Native CRS checks must span both geographic axes.");
+            throw new WorkerException(WorkerExitCodes.InvalidRequest, "Native CRS checks must span both geographic axes.");
         using var wgs84 = CrsUtil.CreateWgs84();
         using var forward = CrsUtil.CreateStrictTransform(wgs84, crs);
         using var inverse = CrsUtil.CreateStrictTransform(crs, wgs84);
@@ -53,11 +53,11 @@ internal static class PortableDrawingCrs
             inverse.TransformPoint(inversePoint);
             error = Math.Max(error, GeographicError(inversePoint[0], inversePoint[1], sample[0], sample[1]));
             if (!double.IsFinite(error))
-                throw new WorkerException(5, "Portable CRS produced invalid coordinates against Autodesk native checks.");
+                throw new WorkerException(WorkerExitCodes.UnsupportedSource, "Portable CRS produced invalid coordinates against Autodesk native checks.");
             maxError = Math.Max(maxError, error);
         }
         if (maxError > DrawingCrsTolerance)
-            throw new WorkerException(5, $"Portable CRS disagrees with Autodesk's assigned-CRS coordinates by {maxError:F4} m (limit {DrawingCrsTolerance} m). Existing terrain was not replaced.");
+            throw new WorkerException(WorkerExitCodes.UnsupportedSource, $"Portable CRS disagrees with Autodesk's assigned-CRS coordinates by {maxError:F4} m (limit {DrawingCrsTolerance} m). Existing terrain was not replaced.");
         return maxError;
 
         static double GeographicError(double x, double y, double lon, double lat) =>

@@ -14,7 +14,7 @@ internal static class Program
                 GdalRuntime.Initialize(null);
                 var portable = JsonSerializer.Deserialize<TerrainWarpRequest>(
                     File.ReadAllText(args[1]), WorkerJson.RequestOptions) ??
-                    throw new WorkerException(2, "Empty drawing CRS request.");
+                    throw new WorkerException(WorkerExitCodes.InvalidRequest, "Empty drawing CRS request.");
                 if (args[0] == "--validate-export")
                 {
                     portable.Validate(requireSources: false);
@@ -27,7 +27,7 @@ internal static class Program
                     var wkt2 = PortableDrawingCrs.Export(crs);
                     Console.Out.WriteLine(JsonSerializer.Serialize(new { wkt2 }, WorkerJson.ResultOptions));
                 }
-                return 0;
+                return WorkerExitCodes.Success;
             }
 
             if (args.Length == 2 && args[0] == "--validate-crs")
@@ -35,7 +35,7 @@ internal static class Program
                 GdalRuntime.Initialize(null);
                 using (CrsUtil.ReadWorldCrs(File.ReadAllText(args[1]))) { }
                 Console.Out.WriteLine("{}");
-                return 0;
+                return WorkerExitCodes.Success;
             }
 
             // Read-only footprint probe: reports the raster's projected footprint model. An optional
@@ -45,7 +45,7 @@ internal static class Program
                 var footprint = RasterFootprint.Read(args[1],
                     args.Length == 3 ? File.ReadAllText(args[2]) : null);
                 Console.Out.WriteLine(JsonSerializer.Serialize(footprint, WorkerJson.ResultOptions));
-                return 0;
+                return WorkerExitCodes.Success;
             }
 
             if (args.Length >= 1 && string.Equals(args[0], "--self-test", StringComparison.Ordinal))
@@ -63,7 +63,7 @@ internal static class Program
                     gdalData = GdalRuntime.GdalDataPath,
                     projData = GdalRuntime.ProjDataPath
                 }, WorkerJson.ResultOptions));
-                return 0;
+                return WorkerExitCodes.Success;
             }
 
             if (args.Length != 1 || args[0].StartsWith("--", StringComparison.Ordinal))
@@ -72,14 +72,14 @@ internal static class Program
                     "Usage: GaldeTor.TerrainWorker.exe <request.json> | --self-test [workDir] [--keep] | " +
                     "--version | --footprint <raster> [drawing-wkt] | --resolve-crs <request.json> | " +
                     "--validate-export <request.json> | --validate-crs <wkt>");
-                return 2;
+                return WorkerExitCodes.InvalidRequest;
             }
 
             var request = TerrainWarpRequest.Load(args[0]);
             var result = TerrainWarper.Execute(request);
             Console.Out.WriteLine(JsonSerializer.Serialize(result, WorkerJson.ResultOptions));
             Console.Out.Flush();
-            return 0;
+            return WorkerExitCodes.Success;
         }
         catch (WorkerException exception)
         {
@@ -89,7 +89,7 @@ internal static class Program
         catch (Exception exception)
         {
             Console.Error.WriteLine("Terrain worker failed: " + exception);
-            return 1;
+            return WorkerExitCodes.Failure;
         }
     }
 }

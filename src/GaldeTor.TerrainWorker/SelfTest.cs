@@ -57,7 +57,7 @@ internal static class SelfTest
         if (Directory.Exists(_work) && Directory.EnumerateFileSystemEntries(_work).Any())
         {
             Console.Error.WriteLine("Self-test work directory must be new or empty: " + _work);
-            return 2;
+            return WorkerExitCodes.InvalidRequest;
         }
         Directory.CreateDirectory(_work);
         Log("Self-test work directory: " + _work);
@@ -88,7 +88,7 @@ internal static class SelfTest
             try { Directory.Delete(_work, true); }
             catch (Exception ex) { Log("Warning: could not delete self-test directory: " + ex.Message); }
         }
-        return _failures == 0 ? 0 : 10;
+        return _failures == 0 ? WorkerExitCodes.Success : WorkerExitCodes.SelfTestFailed;
     }
 
     /// <summary>Regression tests for real external source footprints and their geographic boundary.</summary>
@@ -122,7 +122,7 @@ internal static class SelfTest
             ds.SetGeoTransform([0, 1, 0, 10, 0, -1]);
         bool rejectedWithoutCrs = false;
         try { RasterFootprint.Read(missingCrs); }
-        catch (WorkerException ex) when (ex.ExitCode == 5) { rejectedWithoutCrs = true; }
+        catch (WorkerException ex) when (ex.ExitCode == WorkerExitCodes.UnsupportedSource) { rejectedWithoutCrs = true; }
         Check(rejectedWithoutCrs, "Footprint rejects a raster without a CRS");
     }
 
@@ -392,7 +392,7 @@ internal static class SelfTest
 
         prepareReq["SourcePaths"] = new[] { tiles.West };
         ExpectFailure("undeclared elevation units", preparationGrid, prepareReq,
-            5, "elevation unit");
+            WorkerExitCodes.UnsupportedSource, "elevation unit");
         prepareReq["AcceptUnspecifiedElevationUnits"] = true;
         var accepted = RunWorker(preparationGrid, prepareReq);
         Check(accepted.Code == WorkerExitCodes.Success && accepted.Stderr.Contains("explicitly accepted",
@@ -401,12 +401,12 @@ internal static class SelfTest
         byte[] beforeFailure = File.ReadAllBytes(outTif);
         req["DrawingWkt"] = "PROJCS[\"broken";
         ExpectFailure("unsupported GIS export CRS", gisGrid, req,
-            5, "exact assigned");
+            WorkerExitCodes.UnsupportedSource, "exact assigned");
         Check(File.ReadAllBytes(outTif).SequenceEqual(beforeFailure),
             "Failed GIS export preserves the previous TIFF byte-for-byte");
         req["DrawingWkt"] = CrsUtil.BuildLocalCsWkt(1.0);
         ExpectFailure("local CRS cannot be published as GIS", gisGrid, req,
-            5, "exact assigned");
+            WorkerExitCodes.UnsupportedSource, "exact assigned");
 
         req["DrawingWkt"] = "EPSG:32632";
         req["NativeCrsSamples"] = null;
@@ -416,11 +416,11 @@ internal static class SelfTest
         forged[4][2]++; // WGS84 stays internally consistent, but not what the assigned CRS says.
         req["NativeCrsSamples"] = forged;
         ExpectFailure("incorrect portable CRS coordinates", gisGrid, req,
-            5, "disagrees");
+            WorkerExitCodes.UnsupportedSource, "disagrees");
         req["NativeCrsSamples"] = ValidationSamples(gisGrid);
         req["OriginX"] = gisGrid.OriginX + 10.0;
         ExpectFailure("local offset cannot be relabeled as assigned CRS", gisGrid, req,
-            5, "pixel mapping");
+            WorkerExitCodes.UnsupportedSource, "pixel mapping");
     }
 
     private static double[][] ValidationSamples(Grid grid)
@@ -915,20 +915,20 @@ internal static class SelfTest
 
         ExpectFailure("missing source", g,
             RequestFor(g, [Path.Combine(_work, "sources", "does_not_exist.tif")], 1.0, null, null),
-            3, "not found");
+            WorkerExitCodes.MissingInput, "not found");
 
         ExpectFailure("non-WGS84 source (NAD83)", g,
-            RequestFor(g, [tiles.Nad83], 1.0, null, null), 5, "WGS 84");
+            RequestFor(g, [tiles.Nad83], 1.0, null, null), WorkerExitCodes.UnsupportedSource, "WGS 84");
 
         var gFar = MakeGrid("errors_far", 40, 30, Math.Round(c0) + 200000.0, Math.Round(c1), 10.0, 10.0,
             (x, y) => (x, y), (_, _) => true);
         ExpectFailure("no coverage", gFar, RequestFor(gFar, [tiles.West], 1.0, null, null),
-            4, "No valid coverage");
+            WorkerExitCodes.NoValidCoverage, "No valid coverage");
 
         var gEmptyMask = MakeGrid("errors_emptymask", 40, 30, Math.Round(c0), Math.Round(c1), 10.0, 10.0,
             (x, y) => (x, y), (_, _) => false);
         ExpectFailure("empty mask", gEmptyMask, RequestFor(gEmptyMask, [tiles.West], 1.0, null, null),
-            4, "mask");
+            WorkerExitCodes.NoValidCoverage, "mask");
 
         var badSize = RequestFor(g, [tiles.West], 1.0, null, null);
         badSize["Width"] = 41;

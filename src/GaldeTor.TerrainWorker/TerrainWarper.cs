@@ -102,7 +102,7 @@ public sealed class TerrainWarpRequest
         static void RequireFileLength(string path, string name, long expected)
         {
             if (!File.Exists(path)) throw new WorkerException(
-                3, name + " file not found: " + path);
+                WorkerExitCodes.MissingInput, name + " file not found: " + path);
             long length = new FileInfo(path).Length;
             if (length != expected) throw Fail(
                 $"{name} size is {length} bytes; expected {expected} bytes for Width*Height.");
@@ -173,7 +173,7 @@ public sealed class TerrainWarpRequest
         {
             if (!File.Exists(src))
             {
-                throw new WorkerException(3, "Source raster not found: " + src);
+                throw new WorkerException(WorkerExitCodes.MissingInput, "Source raster not found: " + src);
             }
         }
 
