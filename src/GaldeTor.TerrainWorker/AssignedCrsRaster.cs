@@ -14,7 +14,7 @@ namespace GaldeTor.TerrainWorker {
                 using (var wgs = CrsUtil.CreateWgs84()) using (var transform = CrsUtil.CreateStrictTransform(wgs, native)) {
                     foreach (GeolocSample sample in scan.Samples) { double[] point = { sample.Longitude, sample.Latitude, 0.0 }; transform.TransformPoint(point);
                         double error = native.IsProjected() == 1 ? Math.Sqrt(Math.Pow(point[0] - sample.CadX, 2) + Math.Pow(point[1] - sample.CadY, 2)) * native.GetLinearUnits() : Math.Sqrt(Math.Pow((point[0] - sample.CadX) * Math.Cos(point[1] * Math.PI / 180.0), 2) + Math.Pow(point[1] - sample.CadY, 2)) * 111320.0;
-                        if (!double.IsFinite(error) || error > 0.05) throw new WorkerException(WorkerExitCodes.UnsupportedSource, "Native export pixel mapping does not match the portable assigned CRS.");
+                        if (!double.IsFinite(error) || error > TerrainWarper.CrsToleranceMetres) throw new WorkerException(WorkerExitCodes.UnsupportedSource, "Native export pixel mapping does not match the portable assigned CRS.");
                         residual = Math.Max(residual, error);
                     }
                     return new CrsDecision(true, definition, null, residual);

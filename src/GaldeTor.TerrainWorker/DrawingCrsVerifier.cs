@@ -116,11 +116,11 @@ internal static class DrawingCrsVerifier
                 }
             }
 
-            if (maxDiscrepancyMetres > 0.05)
+            if (maxDiscrepancyMetres > TerrainWarper.CrsToleranceMetres)
             {
                 return new CrsDecision(false, localWkt,
                     $"The DrawingWkt candidate does not reproduce the drawing grid from the native geolocation " +
-                    $"(max discrepancy {maxDiscrepancyMetres:0.###} m > {0.05d} m; the drawing is translated/rotated/scaled or uses other units relative to that CRS). " +
+                    $"(max discrepancy {maxDiscrepancyMetres:0.###} m > {TerrainWarper.CrsToleranceMetres} m; the drawing is translated/rotated/scaled or uses other units relative to that CRS). " +
                     OutputConsequenceSentence,
                     maxDiscrepancyMetres);
             }

@@ -322,7 +322,7 @@ internal static class SelfTest
             ds.GetGeoTransform(gt);
             Check(gt[0] > 100000 && gt[3] > 1000000, "GIS geotransform is real-world UTM, not local CAD XY");
             var tags = ClassicTiffTags.Read(outTif);
-            Check(tags.IsClassicLittleEndian && tags.Compression == 1 && tags.HasStrips && !tags.HasTiles,
+            Check(tags.IsClassicLittleEndian && tags.Compression == ClassicTiffTags.CompressionNone && tags.HasStrips && !tags.HasTiles,
                 "GIS export preserves the classic uncompressed TIFF reader contract");
         }
         var gisFootprint = RasterFootprint.Read(outTif, "EPSG:32632");
