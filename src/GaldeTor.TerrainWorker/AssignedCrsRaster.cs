@@ -8,12 +8,12 @@ namespace GaldeTor.TerrainWorker {
             }
         }
         private static CrsDecision ValidateCore(TerrainWarpRequest request, GeolocationScan scan) {
-            using (var native = PortableDrawingCrs.Resolve(request.DrawingWkt, request.DrawingCoordinateSystem)) {
-                double residual = PortableDrawingCrs.VerifyNative(native, request.NativeCrsSamples); string definition = PortableDrawingCrs.Export(native);
-                VerifySerialization(request, native, definition);
-                using (var wgs = CrsUtil.CreateWgs84()) using (var transform = CrsUtil.CreateStrictTransform(wgs, native)) {
+            using (var assignedCrs = PortableDrawingCrs.Resolve(request.DrawingWkt, request.DrawingCoordinateSystem)) {
+                double residual = PortableDrawingCrs.VerifyNative(assignedCrs, request.NativeCrsSamples); string definition = PortableDrawingCrs.Export(assignedCrs);
+                VerifySerialization(request, assignedCrs, definition);
+                using (var wgs = CrsUtil.CreateWgs84()) using (var transform = CrsUtil.CreateStrictTransform(wgs, assignedCrs)) {
                     foreach (GeolocSample sample in scan.Samples) { double[] point = { sample.Longitude, sample.Latitude, 0.0 }; transform.TransformPoint(point);
-                        double error = native.IsProjected() == 1 ? Math.Sqrt(Math.Pow(point[0] - sample.CadX, 2) + Math.Pow(point[1] - sample.CadY, 2)) * native.GetLinearUnits() : Math.Sqrt(Math.Pow((point[0] - sample.CadX) * Math.Cos(point[1] * Math.PI / 180.0), 2) + Math.Pow(point[1] - sample.CadY, 2)) * 111320.0;
+                        double error = assignedCrs.IsProjected() == 1 ? Math.Sqrt(Math.Pow(point[0] - sample.CadX, 2) + Math.Pow(point[1] - sample.CadY, 2)) * assignedCrs.GetLinearUnits() : Math.Sqrt(Math.Pow((point[0] - sample.CadX) * Math.Cos(point[1] * Math.PI / 180.0), 2) + Math.Pow(point[1] - sample.CadY, 2)) * 111320.0;
                         if (!double.IsFinite(error) || error > TerrainWarper.CrsToleranceMetres) throw new WorkerException(WorkerExitCodes.UnsupportedSource, "Native export pixel mapping does not match the portable assigned CRS.");
                         residual = Math.Max(residual, error);
                     }

@@ -34,10 +34,10 @@ internal sealed class GeolocationScan
         long total = request.PixelCount;
         for (long value = 0; value < total;)
         {
-            int rows = (int)Math.Min(probeValues, total - value);
-            longitudeStream.ReadExactly(longitudeBuffer, 0, rows * sizeof(double));
-            latitudeStream.ReadExactly(latitudeBuffer, 0, rows * sizeof(double));
-            for (int index = 0; index < rows; index++)
+            int count = (int)Math.Min(probeValues, total - value);
+            longitudeStream.ReadExactly(longitudeBuffer, 0, count * sizeof(double));
+            latitudeStream.ReadExactly(latitudeBuffer, 0, count * sizeof(double));
+            for (int index = 0; index < count; index++)
             {
                 double lon = BitConverter.ToDouble(longitudeBuffer, index * sizeof(double));
                 double lat = BitConverter.ToDouble(latitudeBuffer, index * sizeof(double));
@@ -62,7 +62,7 @@ internal sealed class GeolocationScan
                         request.OriginY - ((row + 0.5d) * request.CellSizeY)));
                 }
             }
-            value += rows;
+            value += count;
         }
 
         // A field crossing the antimeridian cannot be reduced to a projected footprint.

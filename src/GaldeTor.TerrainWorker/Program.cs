@@ -12,18 +12,18 @@ internal static class Program
             if (args.Length == 2 && args[0] is "--resolve-crs" or "--validate-export")
             {
                 GdalRuntime.Initialize(null);
-                var portable = JsonSerializer.Deserialize<TerrainWarpRequest>(
+                var crsRequest = JsonSerializer.Deserialize<TerrainWarpRequest>(
                     File.ReadAllText(args[1]), WorkerJson.RequestOptions) ??
                     throw new WorkerException(WorkerExitCodes.InvalidRequest, "Empty drawing CRS request.");
                 if (args[0] == "--validate-export")
                 {
-                    portable.Validate(requireSources: false);
-                    var decisionOnly = AssignedCrsRaster.Validate(portable, GeolocationScan.Scan(portable));
+                    crsRequest.Validate(requireSources: false);
+                    var decisionOnly = AssignedCrsRaster.Validate(crsRequest, GeolocationScan.Scan(crsRequest));
                     Console.Out.WriteLine(JsonSerializer.Serialize(decisionOnly, WorkerJson.ResultOptions));
                 }
                 else
                 {
-                    using var crs = PortableDrawingCrs.Resolve(portable.DrawingWkt, portable.DrawingCoordinateSystem);
+                    using var crs = PortableDrawingCrs.Resolve(crsRequest.DrawingWkt, crsRequest.DrawingCoordinateSystem);
                     var wkt2 = PortableDrawingCrs.Export(crs);
                     Console.Out.WriteLine(JsonSerializer.Serialize(new { wkt2 }, WorkerJson.ResultOptions));
                 }

@@ -81,7 +81,7 @@ internal static class RasterFootprint
                     "The raster pixel resolution cannot be mapped geographically.");
             samples[sample] = [site[0], site[1]];
         }
-        bool? fingerprintMatches = null;
+        bool? sameDrawingCrs = null;
         if (!isLocalCrs && !string.IsNullOrWhiteSpace(drawingWkt))
         {
             try
@@ -92,7 +92,7 @@ internal static class RasterFootprint
                     throw new ApplicationException("The assigned drawing CRS has no usable portable definition.");
                 if (drawingCrs.IsCompound() == 1) drawingCrs.StripVertical();
                 drawingCrs.SetAxisMappingStrategy(AxisMappingStrategy.OAMS_TRADITIONAL_GIS_ORDER);
-                fingerprintMatches = sourceCrs.IsSame(drawingCrs,
+                sameDrawingCrs = sourceCrs.IsSame(drawingCrs,
                     new[] { "CRITERION=EQUIVALENT", "IGNORE_DATA_AXIS_TO_SRS_AXIS_MAPPING=YES" }) == 1;
             }
             catch (ApplicationException diagnostic)
@@ -108,7 +108,7 @@ internal static class RasterFootprint
             ds.GetMetadataItem("GALDETOR_COORDINATE_SPACE", "") == "WGS84" &&
             !string.IsNullOrWhiteSpace(ds.GetMetadataItem("GALDETOR_TERRAIN_WORKER", "")) &&
             CrsUtil.IsWgs84Geographic(sourceCrs, out _);
-        return new RasterFootprintResult(outputWkt, isLocalCrs, points, samples, fingerprintMatches,
+        return new RasterFootprintResult(outputWkt, isLocalCrs, points, samples, sameDrawingCrs,
             elevationUnit, CrsUtil.ElevationUnitsToMetres(elevationUnit), isWgs84ProjectRaster);
     }
 }

@@ -383,10 +383,10 @@ internal static class SelfTest
             }
         }
         prepareReq["SourcePaths"] = new[] { rotatedTif };
-        var zstd = RunWorker(preparationGrid, prepareReq);
-        Check(zstd.Code == WorkerExitCodes.Success,
-            $"GDAL accepts compressed tiled rotated projected source ({zstd.Code}: {zstd.Stderr})");
-        if (zstd.Code == WorkerExitCodes.Success)
+        var compressed = RunWorker(preparationGrid, prepareReq);
+        Check(compressed.Code == WorkerExitCodes.Success,
+            $"GDAL accepts compressed tiled rotated projected source ({compressed.Code}: {compressed.Stderr})");
+        if (compressed.Code == WorkerExitCodes.Success)
             VerifyPreparedElevations(preparationGrid, (string)prepareReq["OutputPath"]!,
                 0.3048, 0.04);
 
@@ -768,10 +768,10 @@ internal static class SelfTest
     private static void CaseProjectedAxisAligned(Tiles tiles)
     {
         Log("Case A: UTM 32N axis-aligned drawing, two tiles (EPSG:4326 + ESRI-named WGS84) mosaicked, DrawingWkt verified.");
-        var (c0, c1) = UtmCentre();
+        var (ec, nc) = UtmCentre();
         // 300x200 pixels @ 10 m across the seam between the two tiles, all inside the mask.
-        double originX = Math.Round(c0 - 1500.0);
-        double originY = Math.Round(c1 + 1000.0);
+        double originX = Math.Round(ec - 1500.0);
+        double originY = Math.Round(nc + 1000.0);
         var g = MakeGrid("caseA", 300, 200, originX, originY, 10.0, 10.0, (x, y) => (x, y),
             (_, _) => true);
 
@@ -848,7 +848,7 @@ internal static class SelfTest
             using var utm = Utm();
             using var wgs = CrsUtil.CreateWgs84();
             using var fwd = CrsUtil.CreateStrictTransform(utm, wgs);
-            double errATrivial = 0;
+            double naiveError = 0;
             int n = 0;
             for (int row = 0; row < g.Height; row += 20)
                 for (int col = 0; col < g.Width; col += 20)
@@ -857,11 +857,11 @@ internal static class SelfTest
                     double cy = g.OriginY - (row + 0.5) * g.CellY;
                     double[] xyz = { ec + (cx - 5000.0) * ft, nc + (cy - 10000.0) * ft, 0 };
                     fwd.TransformPoint(xyz);
-                    errATrivial += Math.Abs(Dem(xyz[0], xyz[1]) / ft - got[row * g.Width + col]);
+                    naiveError += Math.Abs(Dem(xyz[0], xyz[1]) / ft - got[row * g.Width + col]);
                     n++;
                 }
-            Check(errATrivial / n > 10.0,
-                $"B naive non-rotated interpretation differs by {errATrivial / n:0.0} ft on average (rotation really honoured)");
+            Check(naiveError / n > 10.0,
+                $"B naive non-rotated interpretation differs by {naiveError / n:0.0} ft on average (rotation really honoured)");
         }
     }
 
@@ -910,8 +910,8 @@ internal static class SelfTest
     private static void ErrorCases(Tiles tiles)
     {
         Log("Error cases: CLI exit codes, stderr, empty stdout, workspace cleanup.");
-        var (c0, c1) = UtmCentre();
-        var g = MakeGrid("errors", 40, 30, Math.Round(c0), Math.Round(c1), 10.0, 10.0, (x, y) => (x, y), (_, _) => true);
+        var (ec, nc) = UtmCentre();
+        var g = MakeGrid("errors", 40, 30, Math.Round(ec), Math.Round(nc), 10.0, 10.0, (x, y) => (x, y), (_, _) => true);
 
         ExpectFailure("missing source", g,
             RequestFor(g, [Path.Combine(_work, "sources", "does_not_exist.tif")], 1.0, null, null),
@@ -920,12 +920,12 @@ internal static class SelfTest
         ExpectFailure("non-WGS84 source (NAD83)", g,
             RequestFor(g, [tiles.Nad83], 1.0, null, null), WorkerExitCodes.UnsupportedSource, "WGS 84");
 
-        var gFar = MakeGrid("errors_far", 40, 30, Math.Round(c0) + 200000.0, Math.Round(c1), 10.0, 10.0,
+        var gFar = MakeGrid("errors_far", 40, 30, Math.Round(ec) + 200000.0, Math.Round(nc), 10.0, 10.0,
             (x, y) => (x, y), (_, _) => true);
         ExpectFailure("no coverage", gFar, RequestFor(gFar, [tiles.West], 1.0, null, null),
             WorkerExitCodes.NoValidCoverage, "No valid coverage");
 
-        var gEmptyMask = MakeGrid("errors_emptymask", 40, 30, Math.Round(c0), Math.Round(c1), 10.0, 10.0,
+        var gEmptyMask = MakeGrid("errors_emptymask", 40, 30, Math.Round(ec), Math.Round(nc), 10.0, 10.0,
             (x, y) => (x, y), (_, _) => false);
         ExpectFailure("empty mask", gEmptyMask, RequestFor(gEmptyMask, [tiles.West], 1.0, null, null),
             WorkerExitCodes.NoValidCoverage, "mask");

@@ -305,8 +305,8 @@ internal static class TerrainWarper
         // preparation) a north-up WGS84 geographic grid.
         var openedSources = new List<Dataset>();
         var openedSourceNames = new List<string>();
-        Dataset? source = null;
-        Dataset? userVrt = null;
+        Dataset? destination = null;
+        Dataset? mosaicVrt = null;
         double inputVerticalScale = 1.0;
         try
         {
@@ -437,19 +437,19 @@ internal static class TerrainWarper
                 });
                 try
                 {
-                    userVrt = Gdal.BuildVRT(Path.Combine(work, "mosaic.vrt"),
+                    mosaicVrt = Gdal.BuildVRT(Path.Combine(work, "mosaic.vrt"),
                         openedSources.ToArray(), buildOptions, NoProgress, null);
                 }
                 finally
                 {
                     buildOptions?.Dispose();
                 }
-                if (userVrt == null)
+                if (mosaicVrt == null)
                 {
                     throw new WorkerException(WorkerExitCodes.Failure,
                         "GDAL could not build the Copernicus tile mosaic.");
                 }
-                warpSources = new[] { userVrt };
+                warpSources = new[] { mosaicVrt };
                 mosaicMode = $"virtual mosaic ({openedSources.Count} sources)";
             }
 
@@ -461,13 +461,13 @@ internal static class TerrainWarper
 
             // Destination: Float32 MEM raster initialized to the explicit NoData value.
             using var memDriver = Gdal.GetDriverByName("MEM");
-            source = memDriver.Create("", width, height, 1, DataType.GDT_Float32, null);
-            using (var fill = source.GetRasterBand(1))
+            destination = memDriver.Create("", width, height, 1, DataType.GDT_Float32, null);
+            using (var fill = destination.GetRasterBand(1))
             {
                 fill.SetNoDataValue(NoData);
                 fill.Fill(NoData, 0);
             }
-            source.SetMetadata(new[]
+            destination.SetMetadata(new[]
             {
                 "X_DATASET=" + longitudePath, "X_BAND=1",
                 "Y_DATASET=" + latitudePath, "Y_BAND=1",
@@ -497,7 +497,7 @@ internal static class TerrainWarper
             try
             {
                 using var options = new GDALWarpAppOptions(warpArgs.ToArray());
-                warped = Gdal.Warp(source, warpSources, options, NoProgress, null);
+                warped = Gdal.Warp(destination, warpSources, options, NoProgress, null);
             }
             catch (Exception ex)
             {
@@ -512,20 +512,20 @@ internal static class TerrainWarper
 
             // The geolocation arrays are read-only working metadata: remove before the
             // final TIFF is created and strictly verify the removal on the GeoTIFF below.
-            source.SetMetadata(Array.Empty<string>(), "GEOLOCATION");
+            destination.SetMetadata(Array.Empty<string>(), "GEOLOCATION");
 
             CrsDecision crs = assignedCrs
                 ?? (request.PrepareDrawingGrid
                     ? new CrsDecision(false, CrsUtil.BuildLocalCsWkt(request.HorizontalUnitsScale),
                         MaxDiscrepancyMetres: null)
                     : DrawingCrsVerifier.Verify(request, geolocation));
-            return WriteOutput(request, work, source, mask, crs, openedSourceNames, mosaicMode,
+            return WriteOutput(request, work, destination, mask, crs, openedSourceNames, mosaicMode,
                 inputVerticalScale);
         }
         finally
         {
-            source?.Dispose();
-            userVrt?.Dispose();
+            destination?.Dispose();
+            mosaicVrt?.Dispose();
             foreach (var raster in openedSources)
             {
                 raster.Dispose();
@@ -543,7 +543,7 @@ internal static class TerrainWarper
         long masked = 0;
         long noCoverage = 0;
         double outputScale = request.ExportAssignedCrs || request.ExportWgs84 ? 1.0 : request.VerticalUnitsScale;
-        float output32 = (float)NoData;
+        float noData32 = (float)NoData;
 
         var metadata = new Dictionary<string, string>
         {
@@ -608,12 +608,12 @@ internal static class TerrainWarper
                     bool insideMask = mask[mapOffset + i] == 1;
                     if (!insideMask)
                     {
-                        row[i] = output32;
+                        row[i] = noData32;
                         masked++;
                     }
-                    else if (value == output32 || float.IsNaN(value) || float.IsInfinity(value))
+                    else if (value == noData32 || float.IsNaN(value) || float.IsInfinity(value))
                     {
-                        row[i] = output32;
+                        row[i] = noData32;
                         noCoverage++;
                     }
                     else
