@@ -87,7 +87,6 @@ internal static class DrawingCrsVerifier
                     foreach (var sample in geoloc.Samples)
                     {
                         var point = new[] { sample.Longitude, sample.Latitude, 0.0d };
-                        double[] transformed;
                         try
                         {
                             forward.TransformPoint(point);
@@ -101,16 +100,15 @@ internal static class DrawingCrsVerifier
                                 "Verifying the drawing CRS against native geographic samples failed. Full diagnostic details are in the import log. " +
                                 OutputConsequenceSentence, null);
                         }
-                        transformed = point;
-                        if (!double.IsFinite(transformed[0]) || !double.IsFinite(transformed[1]))
+                        if (!double.IsFinite(point[0]) || !double.IsFinite(point[1]))
                         {
                             return new CrsDecision(false, localWkt,
                                 "Transforming native geolocation samples into the DrawingWkt candidate produced non-finite coordinates. " +
                                 OutputConsequenceSentence, null);
                         }
                         double errorMetres = Math.Sqrt(
-                            ((transformed[0] - sample.CadX) * (transformed[0] - sample.CadX)) +
-                            ((transformed[1] - sample.CadY) * (transformed[1] - sample.CadY))) * drawingUnit;
+                            ((point[0] - sample.CadX) * (point[0] - sample.CadX)) +
+                            ((point[1] - sample.CadY) * (point[1] - sample.CadY))) * drawingUnit;
                         maxDiscrepancyMetres = Math.Max(maxDiscrepancyMetres, errorMetres);
                     }
                 }

@@ -888,8 +888,8 @@ internal static class SelfTest
         Check(code == WorkerExitCodes.Success, $"C exit code 0 (got {code}; stderr: {stderr.Trim()})");
         if (code != WorkerExitCodes.Success) return;
         var result = ParseResult(stdout);
-        long insideMaskCount = (long)g.Mask.LongCount(m => m == 1);
-        long maskedCount = (long)g.Mask.Length - insideMaskCount;
+        long insideMaskCount = g.Mask.LongCount(m => m == 1);
+        long maskedCount = g.Mask.Length - insideMaskCount;
         Check(result.GetProperty("MaskedPixels").GetInt64() == maskedCount, $"C MaskedPixels == {maskedCount}");
         long valid = result.GetProperty("ValidPixels").GetInt64();
         long nodata = result.GetProperty("NoCoveragePixels").GetInt64();
