@@ -31,8 +31,8 @@ public sealed class TerrainWarpRequest
     /// <summary>Metres per drawing Z unit (pure multiplier, no datum).</summary>
     public required double VerticalUnitsScale { get; init; }
 
-    /// <summary>Metres per drawing X/Y unit. Route G keeps the drawing footprint and raster
-    /// geolocation in the same raw CAD units, replacing only world-space heights.</summary>
+    /// <summary>Metres per drawing X/Y unit. The drawing footprint and raster geolocation
+    /// stay in the same raw CAD units; only world-space heights are replaced.</summary>
     public double HorizontalUnitsScale { get; init; } = 1.0;
 
     public string? DrawingWkt { get; init; }
