@@ -88,8 +88,8 @@ namespace Civil3D_API_Rack_Placement.Services
                     case 33922: tiepoint = ReadDoubleArray(fs, br, type, count, ru32, rf64); break;
                     case 42113: // GDAL_NODATA
                         var ndStr = ReadAsciiValue(fs, br, count, ru32);
-                        if (ndStr != null)
-                            double.TryParse(ndStr.Trim().TrimEnd('\0'), NumberStyles.Float, CultureInfo.InvariantCulture, out noData);
+                        if (ndStr != null && double.TryParse(ndStr.Trim().TrimEnd('\0'), NumberStyles.Float, CultureInfo.InvariantCulture, out double parsedNoData))
+                            noData = parsedNoData;
                         break;
                 }
 
