@@ -40,4 +40,8 @@ public class GeoTiffElevationReaderTests
 
     [Fact]
     public void AnUnparsableGdalNoDataKeepsZeroElevationsValid() => Assert.Equal(15.0, SampleCentre("", 2));
+
+    [Fact]
+    public void RowsPerStripOfTwoToThe32MinusOneReadsTheWholeImageAsOneStrip() =>
+        Assert.Equal(15.0, SampleCentre("-1", uint.MaxValue));
 }

@@ -161,7 +161,7 @@ namespace Civil3D_API_Rack_Placement.Services
                         : (long)rowsPerStrip * imgWidth * bytesPerSample;
                     byte[] buf = ReadBlock(fs, br, stripOffsets[s], bytesInStrip);
 
-                    int rowsInStrip = Math.Min((int)rowsPerStrip, imgHeight - row);
+                    int rowsInStrip = (int)Math.Min(rowsPerStrip, (uint)(imgHeight - row));
                     for (int ry = 0; ry < rowsInStrip; ry++)
                     {
                         for (int cx = 0; cx < imgWidth; cx++)
